@@ -33,9 +33,8 @@ public class UpdateEngineTests:IDisposable{
 
  [Fact]public void FirstRunInstallsTheBundledPackage(){
   Installed installed=engine.Load();Assert.False(engine.ValidateInstalled(installed.Current));
-  Release r=Publish("1.0.0.0");string folder="1.0.0.0-"+r.Sha256.Substring(0,12);
-  Assert.Equal(Path.Combine(root,"versions",folder,"DarkOrbitClient.exe"),engine.Executable(engine.Load().Current));
-  Assert.Equal(folder,engine.Load().Current);}
+  Release r=Publish("1.0.0.0");string folder="1.0.0.0-"+r.Sha256.Substring(0,12);string current=engine.Load().Current;
+  Assert.Equal(folder,current);Assert.Equal(Path.Combine(root,"versions",folder,"DarkOrbitClient.exe"),engine.Executable(current));}
 
  [Fact]public async Task UpdateDownloadsAndActivatesTheNewerVersion(){
   Release old=Publish("1.0.0.0");string address=Serve();string zip=Path.Combine(root,"new.zip");
@@ -70,16 +69,16 @@ public class UpdateEngineTests:IDisposable{
  [Fact]public void InstallRefusesArchivesThatDifferFromTheManifestAndReusesAValidFolder(){
   string zip=Path.Combine(root,"p.zip");var release=Package("1.0.0.0",zip);File.AppendAllText(zip,"x");
   Assert.Throws<InvalidDataException>(()=>engine.Install(zip,Sign(release)));
-  release=Package("1.0.0.0",Path.Combine(root,"missing.zip"));((Dictionary<string,string>)release["Files"])["LEIA-ME.txt"]=new string('0',64);
-  Assert.Throws<InvalidDataException>(()=>engine.Install(Path.Combine(root,"missing.zip"),Sign(release)));
-  release=Package("1.0.0.0",Path.Combine(root,"unlisted.zip"),new Dictionary<string,string>{{"DarkOrbitClient.exe","client"},{"client_config.json","{}"},{"other.txt","?"}});var files=(Dictionary<string,string>)release["Files"];files["LEIA-ME.txt"]=files["other.txt"];files.Remove("other.txt");
-  Assert.Throws<InvalidDataException>(()=>engine.Install(Path.Combine(root,"unlisted.zip"),Sign(release)));
-  release=Package("1.0.0.0",Path.Combine(root,"hash.zip"));((Dictionary<string,string>)release["Files"])["client_config.json"]=new string('0',64);
-  Assert.Throws<InvalidDataException>(()=>engine.Install(Path.Combine(root,"hash.zip"),Sign(release)));
+  zip=Path.Combine(root,"missing.zip");release=Package("1.0.0.0",zip);((Dictionary<string,string>)release["Files"])["LEIA-ME.txt"]=new string('0',64);
+  Assert.Throws<InvalidDataException>(()=>engine.Install(zip,Sign(release)));
+  zip=Path.Combine(root,"unlisted.zip");release=Package("1.0.0.0",zip,new Dictionary<string,string>{{"DarkOrbitClient.exe","client"},{"client_config.json","{}"},{"other.txt","?"}});var files=(Dictionary<string,string>)release["Files"];files["LEIA-ME.txt"]=files["other.txt"];files.Remove("other.txt");
+  Assert.Throws<InvalidDataException>(()=>engine.Install(zip,Sign(release)));
+  zip=Path.Combine(root,"hash.zip");release=Package("1.0.0.0",zip);((Dictionary<string,string>)release["Files"])["client_config.json"]=new string('0',64);
+  Assert.Throws<InvalidDataException>(()=>engine.Install(zip,Sign(release)));
   Assert.Empty(Directory.GetDirectories(Path.Combine(root,"versions")));
-  string text=Sign(Package("1.0.0.0",Path.Combine(root,"good.zip")));string folder=engine.Install(Path.Combine(root,"good.zip"),text);
+  zip=Path.Combine(root,"good.zip");string text=Sign(Package("1.0.0.0",zip));string folder=engine.Install(zip,text);
   string marker=Path.Combine(root,"versions",folder,"marker");File.WriteAllText(marker,"");
-  Assert.Equal(folder,engine.Install(Path.Combine(root,"good.zip"),text));Assert.True(File.Exists(marker));}
+  Assert.Equal(folder,engine.Install(zip,text));Assert.True(File.Exists(marker));}
 
  [Fact]public void ActivateOfTheCurrentFolderKeepsPreviousAndRollbackWithoutPreviousChangesNothing(){
   Release first=Publish("1.0.0.0");string path=Path.Combine(root,"installed.json");string saved=File.ReadAllText(path);
